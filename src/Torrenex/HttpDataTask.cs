@@ -112,7 +112,6 @@ namespace Torrenex
             {
                 m_requestStream.EndWrite(result);
                 // 等待异步请求响应。
-                m_webRequest.EndGetRequestStream(result);
                 m_webRequest.BeginGetResponse(m_resCallback, this);
             }
             catch (WebException e)

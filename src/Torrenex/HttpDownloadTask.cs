@@ -67,11 +67,9 @@ namespace Torrenex {
             // Must run before the request: IsMidFile loads m_writedBytes, which sets the Range
             // start.
             ClearInterferenceFile();
-            m_webRequest = HttpUtil.GenCandidateHttpWebRequest(m_rawRequest, out m_error);
-            m_webRequest.Method = "GET";
-            // The (int) cast limits the resume offset to about 2 GB.
-            m_webRequest.AddRange((int)m_writedBytes);
-            m_webRequest.BeginGetResponse(m_resCallback, this);
+            m_rawRequest = new HttpRequest(url);
+            m_webRequest = HttpUtil.GenHttpWebRequest(m_rawRequest, out m_error);
+            StartWithHttpURL(m_rawRequest.GetFinalURL());
         }
 
         public void Start(HttpRequest request) {
@@ -103,10 +101,13 @@ namespace Torrenex {
                 }
 
                 m_webRequest.Method = "GET";
-                // Range header makes the server send only bytes not yet on disk.
+                // Range header makes the server send only bytes not yet on disk. The (int) cast
+                // limits the resume offset to about 2 GB.
                 m_webRequest.AddRange((int)m_writedBytes);
                 m_webRequest.BeginGetResponse(m_resCallback, this);
-            } 
+            } else {
+                SendFinishMsg();
+            }
         }
 
         public string SavePath {
@@ -205,9 +206,8 @@ namespace Torrenex {
                 m_fileName = m_filePath.Substring(fileNamePos+1);
             }
 
-            // These start null, so the result is just name + ".download".
-            m_midFileName = m_midFileName + m_fileName + ".download";
-            m_midFilePath = m_midFilePath + m_filePath + ".download";
+            m_midFileName = m_fileName + ".download";
+            m_midFilePath = m_filePath + ".download";
             return true;
         }
 

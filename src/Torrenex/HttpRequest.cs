@@ -68,10 +68,10 @@ namespace Torrenex {
                 string finalURL=m_httpURL.Url;
                 string paramString = ToParamsUrl();
                 if (paramString.Length != 0) {
-                    // When the URL already has a query the params are appended without a leading
-                    // "&": "a?x=1" plus "y=2" gives "a?x=1y=2".
+                    // When the URL already has a query the params are joined to it with "&":
+                    // "a?x=1" plus "y=2" gives "a?x=1&y=2".
                     if (finalURL.IndexOf("?") != -1) {
-                        finalURL += paramString;
+                        finalURL += "&" + paramString;
                     } else if (m_httpMethod.Equals("GET")){
                         finalURL += "?" + paramString;
                     } else {
