@@ -59,17 +59,7 @@ namespace Torrenex {
         }
 
         public void Start(string url) {
-            if (!InitNamesAndPaths()) {
-                SendFinishMsg();
-                return;
-            }
-
-            // Must run before the request: IsMidFile loads m_writedBytes, which sets the Range
-            // start.
-            ClearInterferenceFile();
-            m_rawRequest = new HttpRequest(url);
-            m_webRequest = HttpUtil.GenHttpWebRequest(m_rawRequest, out m_error);
-            StartWithHttpURL(m_rawRequest.GetFinalURL());
+            Start(new HttpRequest(url));
         }
 
         public void Start(HttpRequest request) {
@@ -78,6 +68,9 @@ namespace Torrenex {
                 return;
             }
             m_rawRequest = request;
+
+            // Must run before the request: IsMidFile loads m_writedBytes, which sets the Range
+            // start.
             ClearInterferenceFile();
             m_webRequest = HttpUtil.GenHttpWebRequest(m_rawRequest, out m_error);
             HttpURL url = m_rawRequest.GetFinalURL();
