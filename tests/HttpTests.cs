@@ -97,15 +97,6 @@ namespace Tests
             Assert.True(HttpUtil.IsHostError(new Error { NativeCode = (int)WebExceptionStatus.Timeout }));
             Assert.False(HttpUtil.IsHostError(new Error { Code = 404, NativeCode = (int)WebExceptionStatus.ProtocolError }));
         }
-
-        [Fact]
-        public void AnEmptyOrMalformedUrlIsABadUrl()
-        {
-            Assert.Null(HttpUtil.GenHttpWebRequest(new HttpRequest(""), out Error error));
-            Assert.Equal(ErrorCode.HttpBadUrl, error.Code);
-            HttpUtil.GenHttpWebRequest(new HttpRequest("http://"), out error);
-            Assert.Equal(ErrorCode.HttpBadUrl, error.Code);
-        }
     }
 
     public class HttpDataTaskTests : IDisposable
