@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.IO;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 /// <summary>
 /// Logs each distinct bundle name once per session to a text file; recording is off until
@@ -13,9 +14,8 @@ public class AssetBundleLoadRecorder
     private string m_recordPath = string.Empty;
     public AssetBundleLoadRecorder()
     {
-        // Replaces every "Assets" in the data path, not only the last folder, so a project path
-        // containing "Assets" elsewhere is rewritten too.
-        m_recordPath = Application.dataPath.Replace("Assets", "mini.txt");
+        // Only the trailing Assets folder is replaced, so "Assets" elsewhere in the path stays.
+        m_recordPath = Regex.Replace(Application.dataPath, "Assets$", "mini.txt");
     }
 
     public static AssetBundleLoadRecorder s_Instance = null;

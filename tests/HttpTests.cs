@@ -28,6 +28,9 @@ namespace Tests
             post.AddParam("y", "2");
             Assert.Equal("http://127.0.0.1:8080/a", post.GetFinalURL().Url);
             Assert.Equal("y=2", post.HttpBody);
+
+            withQuery.AddParam("z", "3");
+            Assert.Equal("http://127.0.0.1:8080/a?x=1&y=2&z=3", withQuery.GetFinalURL().Url);
         }
 
         [Fact]
@@ -36,6 +39,9 @@ namespace Tests
             var url = new HttpURL();
             url.Parse("https://example.com:8443/p?q=1");
             Assert.Equal(("example.com", "8443", true, false), (url.Host, url.Port, url.IsHttps, url.IsIP));
+            url.Parse("http://example.com/p?next=https://other.com/x");
+            Assert.Equal(("example.com", false), (url.Host, url.IsHttps));
+            url.Parse("https://example.com:8443/p?q=1");
 
             url.ReplaceHostWithPort("127.0.0.1");
             Assert.Equal("https://127.0.0.1/p?q=1", url.Url);
@@ -96,6 +102,8 @@ namespace Tests
             Assert.True(HttpUtil.IsHostError(new Error { Code = ErrorCode.HttpDNSLookupFailed }));
             Assert.True(HttpUtil.IsHostError(new Error { NativeCode = (int)WebExceptionStatus.Timeout }));
             Assert.False(HttpUtil.IsHostError(new Error { Code = 404, NativeCode = (int)WebExceptionStatus.ProtocolError }));
+            HttpUtil.GenHttpError(new WebException("refused", WebExceptionStatus.ConnectFailure), out Error refused);
+            Assert.True(HttpUtil.IsHostError(refused));
         }
     }
 
@@ -151,6 +159,11 @@ namespace Tests
 
             Fetch(new HttpRequest(""));
             Assert.Equal(ErrorCode.HttpBadUrl, m_error.Code);
+
+            m_server.Files["/cut.txt"] = new byte[100000];
+            m_server.CutAfter = 30000;
+            Fetch(new HttpRequest(m_server.Url("/cut.txt")));
+            Assert.Equal(ErrorCode.HttpNetworkConnectionLost, m_error.Code);
         }
 
         [Fact]
@@ -209,6 +222,12 @@ namespace Tests
             Assert.Equal(m_file, File.ReadAllBytes(m_savePath));
             Assert.False(File.Exists(m_savePath + ".download"));
             Assert.Equal(m_file.Length, m_lastProgress);
+
+            m_server.Files["/empty.bin"] = new byte[0];
+            m_server.IgnoreRange = true;
+            Download(() => m_task.Start(new HttpRequest(m_server.Url("/empty.bin"))));
+            Assert.Null(m_error);
+            Assert.Empty(File.ReadAllBytes(m_savePath));
         }
 
         [Fact]
@@ -223,6 +242,33 @@ namespace Tests
             Assert.Null(m_error);
             Assert.Equal("bytes=30000-", m_server.LastRange);
             Assert.Equal(m_file, File.ReadAllBytes(m_savePath));
+
+            // A server that ignores Range sends the whole file again.
+            m_server.CutAfter = 30000;
+            Download(() => m_task.Start(new HttpRequest(m_server.Url("/big.bin"))));
+            m_server.IgnoreRange = true;
+            Download(() => m_task.Start(new HttpRequest(m_server.Url("/big.bin"))));
+            Assert.Null(m_error);
+            Assert.Equal(m_file, File.ReadAllBytes(m_savePath));
+        }
+
+        [Fact]
+        public void APartOfAFileThatChangedOnTheServerIsDroppedAndTheNextStartGetsTheNewFile()
+        {
+            // A longer file answers the resume with 206 and another total, a shorter one with 416.
+            foreach (int length in new[] { 120000, 20000 })
+            {
+                m_server.Files["/big.bin"] = m_file;
+                m_server.CutAfter = 30000;
+                Download(() => m_task.Start(new HttpRequest(m_server.Url("/big.bin"))));
+                byte[] changed = Enumerable.Range(0, length).Select(i => (byte)(i * 3)).ToArray();
+                m_server.Files["/big.bin"] = changed;
+                Download(() => m_task.Start(new HttpRequest(m_server.Url("/big.bin"))));
+                Assert.NotNull(m_error);
+                Download(() => m_task.Start(new HttpRequest(m_server.Url("/big.bin"))));
+                Assert.Null(m_error);
+                Assert.Equal(changed, File.ReadAllBytes(m_savePath));
+            }
         }
 
         [Fact]

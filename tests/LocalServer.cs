@@ -16,7 +16,8 @@ namespace Tests
 {
     /// <summary>
     /// An HTTP server on 127.0.0.1 for the tests: serves bytes by path, honours "Range: bytes=N-"
-    /// with 206 and Content-Range, and can cut a reply short.
+    /// with 206 and Content-Range (416 past the end) unless told to ignore it, and can cut a reply
+    /// short.
     /// </summary>
     public sealed class LocalServer : IDisposable
     {
@@ -25,6 +26,7 @@ namespace Tests
         public readonly int Port = FreePort();
         /// <summary>When set, the next reply stops after this many bytes and the connection drops.</summary>
         public int CutAfter = -1;
+        public bool IgnoreRange;
         public string LastMethod, LastBody, LastRange;
 
         public LocalServer()
@@ -80,9 +82,15 @@ namespace Tests
                 return;
             }
             int start = 0;
-            if (LastRange != null && LastRange.StartsWith("bytes="))
+            if (!IgnoreRange && LastRange != null && LastRange.StartsWith("bytes="))
             {
                 start = int.Parse(LastRange.Substring(6).TrimEnd('-'));
+                if (start >= data.Length)
+                {
+                    response.StatusCode = 416;
+                    response.Close();
+                    return;
+                }
                 response.StatusCode = 206;
                 response.AddHeader("Content-Range", "bytes " + start + "-" + (data.Length - 1) + "/" + data.Length);
             }

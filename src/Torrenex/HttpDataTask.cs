@@ -162,6 +162,11 @@ namespace Torrenex
             {
                 SendWebExceptionMsg(e);
             }
+            catch (IOException e)
+            {
+                // A reply cut short throws an IOException, reported as a lost connection.
+                SendWebExceptionMsg(new WebException(e.Message, e, WebExceptionStatus.ReceiveFailure, null));
+            }
         }
 
         // HTTPS SSL 验证回调

@@ -94,9 +94,8 @@ namespace Torrenex {
                 }
 
                 m_webRequest.Method = "GET";
-                // Range header makes the server send only bytes not yet on disk. The (int) cast
-                // limits the resume offset to about 2 GB.
-                m_webRequest.AddRange((int)m_writedBytes);
+                // Range header makes the server send only bytes not yet on disk.
+                m_webRequest.AddRange(m_writedBytes);
                 m_webRequest.BeginGetResponse(m_resCallback, this);
             } else {
                 SendFinishMsg();
@@ -142,7 +141,17 @@ namespace Torrenex {
                 m_byteBuffer = new byte[MaxRead + FileTailLength];
                 m_stream.BeginRead(m_byteBuffer, 0, MaxRead, m_readCallback, this);
             } catch(WebException e) {
+                // An error status such as 416 throws here, so its reply is checked as well, then
+                // left open for GenHttpError.
+                m_response = e.Response as HttpWebResponse;
+                if (m_response != null) {
+                    AdjustFilesizeFromResponse();
+                    m_response = null;
+                }
                 SendWebExceptionMsg(e);
+            } catch(Exception e) {
+                RecordHttpError(-1, e.Message);
+                SendFinishMsg();
             }
         }
 
@@ -337,9 +346,12 @@ namespace Torrenex {
                 totalBytes = Convert.ToInt64(totalBytesStr);
             }
 
-            // A changed total means the server file differs, so resuming is abandoned and writing
-            // restarts at 0.
-            if (totalBytes != m_totalBytes) {
+            // A changed total means the server file differs, and a 200 reply carries the whole file,
+            // so resuming is abandoned and writing restarts at 0.
+            if (totalBytes != m_totalBytes || code == HttpStatusCode.OK) {
+                // A 206 reply starts at the old offset, so a changed file's part is dropped and the
+                // task fails; the next Start begins at 0.
+                bool isChangedPart = code == HttpStatusCode.PartialContent && m_writedBytes > 0;
                 if (File.Exists(m_midFilePath)) {
                     m_writedBytes = 0;
                     File.SetAttributes(m_midFilePath, FileAttributes.Normal);
@@ -347,6 +359,10 @@ namespace Torrenex {
                 }
 
                 m_totalBytes = totalBytes;
+                if (isChangedPart) {
+                    RecordHttpError(-1, "File changed on server");
+                    return false;
+                }
             }
 
             return true;
@@ -358,6 +374,10 @@ namespace Torrenex {
         /// </summary>
         private void EndDownload() {
             if (m_writedBytes == m_totalBytes) {
+                // An empty file gets no chunk, so its partial file is opened here.
+                if (m_midFile == null) {
+                    m_midFile = new FileStream(m_midFilePath, FileMode.OpenOrCreate);
+                }
                 //设置文件大小
                 m_midFile.Flush();
                 // Truncating to the total removes the trailing 20-byte tail before the rename.

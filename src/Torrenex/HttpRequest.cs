@@ -8,6 +8,7 @@ namespace Torrenex {
         protected string[] m_candidateHostArray;
         protected int m_nextCandidateHostIndex = 0;
 
+        protected string m_rawURL;
         protected HttpURL m_httpURL = new HttpURL();
         protected HttpURL m_curCandiateURL;
         protected int m_timeout = 20;
@@ -20,6 +21,7 @@ namespace Torrenex {
         protected bool m_isDirty = true;
 
         public HttpRequest(string strURL) {
+            m_rawURL = strURL;
             m_httpURL.Parse(strURL);
         }
 
@@ -38,6 +40,7 @@ namespace Torrenex {
 
         public void SetUrl(string szURL) {
             m_isDirty = true;
+            m_rawURL = szURL;
             m_httpURL.Parse(szURL);
         }
 
@@ -65,7 +68,8 @@ namespace Torrenex {
 
         public HttpURL GetFinalURL() {
             if(m_isDirty) {
-                string finalURL=m_httpURL.Url;
+                // Built from the URL as given, so params merged by an earlier call are not added twice.
+                string finalURL=m_rawURL;
                 string paramString = ToParamsUrl();
                 if (paramString.Length != 0) {
                     // When the URL already has a query the params are joined to it with "&":

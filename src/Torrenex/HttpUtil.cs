@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.Security;
+using System.Text.RegularExpressions;
 
 namespace Torrenex {
     public class HttpUtil {
@@ -71,8 +72,8 @@ namespace Torrenex {
                 webReq.KeepAlive = true;
                 string httpbody = request.HttpBody;
 
-                // Any non-null body, even an empty one, forces POST regardless of HttpMethod.
-                if (httpbody != null) {
+                // Any non-null body, even an empty one, turns a GET into a POST.
+                if (httpbody != null && request.HttpMethod.Equals("GET")) {
                     webReq.Method = "POST";
                 } else {
                     webReq.Method = request.HttpMethod;
@@ -103,6 +104,7 @@ namespace Torrenex {
                     || error.Code == ErrorCode.HttpDNSLookupFailed
                     || error.Code == ErrorCode.HttpCannotConnectToHost
                     || error.NativeCode == (int)WebExceptionStatus.SendFailure
+                    || error.NativeCode == (int)WebExceptionStatus.ConnectFailure
                     || error.NativeCode == (int)WebExceptionStatus.Timeout) {
                 return true;
             }
@@ -133,8 +135,8 @@ namespace Torrenex {
             int i = 0;
             for (i=0; i<prex.Length; i++) {
                 string p = prex[i];
-                // IndexOf searches anywhere, so a scheme text later in the URL also matches.
-                hostPos = m_url.IndexOf(p);
+                // Only the start counts, so a URL inside the query does not match.
+                hostPos = m_url.StartsWith(p) ? 0 : -1;
                 if (hostPos != -1) {
                     hostPos += p.Length;
                     break;
@@ -161,9 +163,8 @@ namespace Torrenex {
             }
             m_hostWithPort = m_url.Substring(hostPos, tagPos-hostPos);
 
-            // The first colon splits host and port, so a bracketed IPv6 literal splits at its
-            // first colon.
-            int portPos = m_hostWithPort.IndexOf(":");
+            // The first colon after a bracketed IPv6 literal's "]" splits host and port.
+            int portPos = m_hostWithPort.IndexOf(":", Math.Max(0, m_hostWithPort.IndexOf("]")));
             if (portPos != -1) {
                 m_host = m_hostWithPort.Substring(0, portPos);
                 m_port = m_hostWithPort.Substring(portPos+1, m_hostWithPort.Length-portPos-1);
@@ -209,7 +210,7 @@ namespace Torrenex {
         /// Swaps host and port in place; the path and query of m_url are kept.
         /// </summary>
         public void ReplaceHostWithPort(string hostWithPort) {
-            int portPos = hostWithPort.IndexOf(":");
+            int portPos = hostWithPort.IndexOf(":", Math.Max(0, hostWithPort.IndexOf("]")));
             if (portPos != -1) {
                 m_host = hostWithPort.Substring(0, portPos);
                 m_port = hostWithPort.Substring(portPos+1, hostWithPort.Length-portPos-1);
@@ -226,9 +227,8 @@ namespace Torrenex {
             } else {
                 m_hostWithPort = m_host;
             }
-            // Replace changes every occurrence of the old host text in the URL, including any in
-            // the path or query.
-            m_url = m_url.Replace(oldHostWithPort, m_hostWithPort);
+            // Only the first occurrence of the old host text is the host; the path and query stay.
+            m_url = new Regex(Regex.Escape(oldHostWithPort)).Replace(m_url, m_hostWithPort, 1);
 
             if (m_isIP) {
                 IPV6CheckAndRelpace();
@@ -250,7 +250,7 @@ namespace Torrenex {
                 } else {
                     m_hostWithPort = m_host;
                 }
-                m_url = m_url.Replace(oldHostWithPort, m_hostWithPort);
+                m_url = new Regex(Regex.Escape(oldHostWithPort)).Replace(m_url, m_hostWithPort, 1);
             }
         }
     }

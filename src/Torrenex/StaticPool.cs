@@ -22,10 +22,10 @@ namespace Torrenex
 		{
 			Type type = typeof(T);
 			var inst = StaticPool.GetInstance();
-			string className = type.Name;
+			string className = type.FullName;
 			IStatic t = null;
-			// Entries are keyed by the type's simple Name, so two types with the same Name share
-			// one entry and the later cast can throw.
+			// Entries are keyed by the type's full name, so types of the same Name in other
+			// namespaces get entries of their own.
 			if (!inst.m_mapInstance.ContainsKey(className))
 			{
 				// For a reference type default(T) is null, so a new instance is created; Parse
