@@ -346,8 +346,8 @@ namespace Torrenex {
                 totalBytes = Convert.ToInt64(totalBytesStr);
             }
 
-            // A changed total means the server file differs, and a 200 reply carries the whole file,
-            // so resuming is abandoned and writing restarts at 0.
+            // A changed total means the server file differs, and a 200 reply carries the whole
+            // file, so resuming is abandoned and writing restarts at 0.
             if (totalBytes != m_totalBytes || code == HttpStatusCode.OK) {
                 // A 206 reply starts at the old offset, so a changed file's part is dropped and the
                 // task fails; the next Start begins at 0.

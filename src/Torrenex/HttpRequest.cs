@@ -68,7 +68,8 @@ namespace Torrenex {
 
         public HttpURL GetFinalURL() {
             if(m_isDirty) {
-                // Built from the URL as given, so params merged by an earlier call are not added twice.
+                // Built from the URL as given, so params merged by an earlier call are not added
+                // twice.
                 string finalURL=m_rawURL;
                 string paramString = ToParamsUrl();
                 if (paramString.Length != 0) {
