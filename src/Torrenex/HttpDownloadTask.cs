@@ -150,7 +150,7 @@ namespace Torrenex {
                 }
                 SendWebExceptionMsg(e);
             } catch(Exception e) {
-                RecordHttpError(-1, e.Message);
+                RecordHttpError(ErrorCode.HttpOtherError, e.Message);
                 SendFinishMsg();
             }
         }
@@ -186,14 +186,14 @@ namespace Torrenex {
             } catch(WebException e) {
                 SendWebExceptionMsg(e);
             } catch(IOException e) {
-                RecordHttpError(-1, e.Message);
+                RecordHttpError(ErrorCode.HttpOtherError, e.Message);
                 SendFinishMsg();
             }
         }
 
         protected bool InitNamesAndPaths() {
             if (m_filePath == null || m_filePath.Length == 0) {
-                RecordHttpError(-1, "File path is empty");
+                RecordHttpError(ErrorCode.HttpOtherError, "File path is empty");
                 return false;
             }
 
@@ -334,13 +334,13 @@ namespace Torrenex {
                 if (totalStrs.Length == 2) {
                     totalBytes = Convert.ToInt64(totalStrs[1]);
                 } else {
-                    RecordHttpError(-1, "Content-Range is null");
+                    RecordHttpError(ErrorCode.HttpOtherError, "Content-Range is null");
                     return false;
                 }
             } else {
                 string totalBytesStr = m_response.GetResponseHeader("Content-Length");
                 if (totalBytesStr == null || totalBytesStr.Equals(string.Empty)) {
-                    RecordHttpError(-1, "Content-Length is null");
+                    RecordHttpError(ErrorCode.HttpOtherError, "Content-Length is null");
                     return false;
                 }
                 totalBytes = Convert.ToInt64(totalBytesStr);
@@ -360,7 +360,7 @@ namespace Torrenex {
 
                 m_totalBytes = totalBytes;
                 if (isChangedPart) {
-                    RecordHttpError(-1, "File changed on server");
+                    RecordHttpError(ErrorCode.HttpOtherError, "File changed on server");
                     return false;
                 }
             }
@@ -389,7 +389,7 @@ namespace Torrenex {
                 FileInfo fileInfo = new FileInfo(m_midFilePath);
                 fileInfo.MoveTo(m_filePath);
             }else {
-                RecordHttpError(-1, "Server disconnect");    
+                RecordHttpError(ErrorCode.HttpOtherError, "Server disconnect");    
             }
         }
 
