@@ -30,7 +30,7 @@ namespace Torrenex
 			{
 				// For a reference type default(T) is null, so a new instance is created; Parse
 				// runs once, before caching.
-				t = (IStatic)(default(T));
+				t = default(T);
 				if (t == null)
 				{
 					t = new T();
