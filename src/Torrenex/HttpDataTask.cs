@@ -124,8 +124,7 @@ namespace Torrenex
         {
             try
             {
-                WebResponse response = m_webRequest.EndGetResponse(result);
-                m_response = (HttpWebResponse)response;
+                m_response = (HttpWebResponse)m_webRequest.EndGetResponse(result);
                 // Start reading data from response stream
                 m_responseStream = m_response.GetResponseStream();
 

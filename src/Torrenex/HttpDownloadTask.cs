@@ -129,8 +129,7 @@ namespace Torrenex {
         /// </summary>
         private void ResponseCallback(IAsyncResult result) {
             try {
-                WebResponse response = m_webRequest.EndGetResponse(result);
-                m_response = (HttpWebResponse)response;
+                m_response = (HttpWebResponse)m_webRequest.EndGetResponse(result);
 
                 if (!AdjustFilesizeFromResponse()) {
                     SendFinishMsg();
@@ -270,9 +269,7 @@ namespace Torrenex {
 
         private bool HasVerifyCode(byte[] tailCtn) {
             for (int i = 0; i < VerifyCode.Length; i++) {
-                byte inCode = VerifyCode[i];
-                byte fileCode = tailCtn[i];
-                if (inCode != fileCode) {
+                if (VerifyCode[i] != tailCtn[i]) {
                     return false;
                 }
             }
@@ -281,13 +278,11 @@ namespace Torrenex {
         }
 
         private long GetTotalBytes(byte[] tailCtn) {
-            long totalBytes = BitConverter.ToInt64(tailCtn, 4);
-            return totalBytes;
+            return BitConverter.ToInt64(tailCtn, 4);
         }
 
         private long GetWritedBytes(byte[] tailCtn) {
-            long writedBytes = BitConverter.ToInt64(tailCtn, 12);
-            return writedBytes;
+            return BitConverter.ToInt64(tailCtn, 12);
         }
 
         private void AppendTail(byte[] buffer, int startPos) {

@@ -49,14 +49,10 @@ namespace Torrenex {
         }
 
         public static HttpWebRequest GenHttpWebRequest(HttpRequest request, out Error error) {
-            HttpURL httpURL = request.GetFinalURL();
-            HttpWebRequest webReq = GenWithHttpURL(request, httpURL, out error);
-            return webReq;
+            return GenWithHttpURL(request, request.GetFinalURL(), out error);
         }
         public static HttpWebRequest GenCandidateHttpWebRequest(HttpRequest request, out Error error) {
-            HttpURL httpURL = request.CurCandidateURL();
-            HttpWebRequest webReq = GenWithHttpURL(request, httpURL, out error);
-            return webReq;
+            return GenWithHttpURL(request, request.CurCandidateURL(), out error);
         }
 
         /// <summary>
