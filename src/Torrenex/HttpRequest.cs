@@ -10,7 +10,7 @@ namespace Torrenex {
 
         protected string m_rawURL;
         protected HttpURL m_httpURL = new HttpURL();
-        protected HttpURL m_curCandiateURL;
+        protected HttpURL m_curCandidateURL;
         protected int m_timeout = 20;
         protected string m_httpMethod = "GET";
         protected string m_httpBody;
@@ -106,7 +106,7 @@ namespace Torrenex {
         }
 
         public HttpURL CurCandidateURL() {
-            return m_curCandiateURL;
+            return m_curCandidateURL;
         }
 
         /// <summary>
@@ -114,25 +114,25 @@ namespace Torrenex {
         /// </summary>
         public void MoveNextCandidateHost() {
             if (m_candidateHostArray == null) {
-                m_curCandiateURL = null;
+                m_curCandidateURL = null;
                 return;
             }
 
             if (m_nextCandidateHostIndex >= m_candidateHostArray.Length) {
-                m_curCandiateURL = null;
+                m_curCandidateURL = null;
                 return;
             }
 
             string hostWithPort = m_candidateHostArray[m_nextCandidateHostIndex];
-            if (m_curCandiateURL == null) {
+            if (m_curCandidateURL == null) {
                 HttpURL httpURL = GetFinalURL();
-                m_curCandiateURL = new HttpURL();
+                m_curCandidateURL = new HttpURL();
                 // Built from the final URL so params already merged are kept while the host is
                 // swapped.
-                m_curCandiateURL.Parse(httpURL.Url);
+                m_curCandidateURL.Parse(httpURL.Url);
             }
 
-            m_curCandiateURL.ReplaceHostWithPort(hostWithPort);
+            m_curCandidateURL.ReplaceHostWithPort(hostWithPort);
             m_nextCandidateHostIndex++;
         }
 

@@ -172,7 +172,7 @@ namespace Torrenex {
             // IP hosts may be rewritten for the local address family, which also rewrites m_url.
             m_isIP = IPV6Util.IsIP(m_host);    
             if (m_isIP) {
-                IPV6CheckAndRelpace();
+                IPV6CheckAndReplace();
             }
         }
 
@@ -227,11 +227,11 @@ namespace Torrenex {
             m_url = new Regex(Regex.Escape(oldHostWithPort)).Replace(m_url, m_hostWithPort, 1);
 
             if (m_isIP) {
-                IPV6CheckAndRelpace();
+                IPV6CheckAndReplace();
             }
         }
 
-        protected void IPV6CheckAndRelpace() {
+        protected void IPV6CheckAndReplace() {
             string oldHost = m_host;
             string hostNew = m_host;
             System.Net.Sockets.AddressFamily type = System.Net.Sockets.AddressFamily.InterNetwork;
