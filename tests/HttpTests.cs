@@ -46,6 +46,10 @@ namespace Tests
             url.ReplaceHostWithPort("127.0.0.1");
             Assert.Equal("https://127.0.0.1/p?q=1", url.Url);
             Assert.Equal(("127.0.0.1", "", true), (url.Host, url.Port, url.IsIP));
+            // A host that also occurs in the scheme is replaced where the host stands.
+            url.Parse("https://s/p");
+            url.ReplaceHostWithPort("t");
+            Assert.Equal("https://t/p", url.Url);
         }
 
         [Fact]

@@ -223,8 +223,8 @@ namespace Torrenex {
             } else {
                 m_hostWithPort = m_host;
             }
-            // Only the first occurrence of the old host text is the host; the path and query stay.
-            m_url = new Regex(Regex.Escape(oldHostWithPort)).Replace(m_url, m_hostWithPort, 1);
+            // The host is the first occurrence after "//", so the scheme, path and query stay.
+            m_url = new Regex("(?<=//)" + Regex.Escape(oldHostWithPort)).Replace(m_url, m_hostWithPort, 1);
 
             if (m_isIP) {
                 IPV6CheckAndReplace();
@@ -246,7 +246,7 @@ namespace Torrenex {
                 } else {
                     m_hostWithPort = m_host;
                 }
-                m_url = new Regex(Regex.Escape(oldHostWithPort)).Replace(m_url, m_hostWithPort, 1);
+                m_url = new Regex("(?<=//)" + Regex.Escape(oldHostWithPort)).Replace(m_url, m_hostWithPort, 1);
             }
         }
     }
